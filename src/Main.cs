@@ -19,6 +19,9 @@ using HarmonyLib;
 using System.IO;
 using System.Text;
 
+// MelonLoader loads the mod's class that this attribute names.
+[assembly: MelonInfo(typeof(HelmetCam.Main), "HelmetCam", "1.0.0", "HelmetCam developers")]
+
 namespace HelmetCam;
 
 public class Main : MelonMod
@@ -436,15 +439,15 @@ public class Main : MelonMod
         float mountTilt = 0f;
 
         MountPoint mp = (MountPoint)mount.Value;
-        // Auto and Head both follow the head bone turned into headset orientation, and differ only
-        // in local offset in metres: Auto sits 15 cm up and 12 cm forward, while Head sits 19 cm
+        // Helmet and Head both follow the head bone turned into headset orientation, and differ only
+        // in local offset in metres: Helmet sits 15 cm up and 12 cm forward, while Head sits 19 cm
         // to the right.
-        if (mp == MountPoint.Auto || mp == MountPoint.Head)
+        if (mp == MountPoint.Helmet || mp == MountPoint.Head)
         {
             baseRot = boneHead.rotation * headBasis;
             mountPos = boneHead.position;
             mountTilt = 0f;
-            mountLocal = mp == MountPoint.Auto
+            mountLocal = mp == MountPoint.Helmet
                 ? new Vector3(0f, 0.15f, 0.12f)
                 : new Vector3(0.19f, 0.12f, 0.10f);
         }

@@ -5,16 +5,11 @@ using System;
 using MelonLoader;
 using HarmonyLib;
 using UnityEngine;
-using UnityEngine.Events;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
-using Il2CppSLZ.Bonelab;
 using Il2CppSLZ.Marrow;
 using BoneLib;
-using BoneLib.Notifications;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
-using Il2CppInterop.Runtime.Injection;
-using Il2CppSLZ.Marrow.Warehouse;
 using Object = UnityEngine.Object;
 
 namespace HelmetCam
