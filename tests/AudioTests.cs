@@ -6,15 +6,11 @@ using System.IO;
 using HelmetCam.Example;
 using UnityEngine;
 using Xunit;
-using Object = UnityEngine.Object;
 
 namespace HelmetCam.Tests;
 
 public class AudioTests : ModTest
 {
-    /// <summary>The mod's sources, in the order it adds them: wind, rustle, breath, footsteps.</summary>
-    private static AudioSource[] Sources() => Object.FindObjectsOfType<AudioSource>();
-
     [Fact]
     public void SoundFilesFillTheirSlotsAndReloadTakesInChanges()
     {

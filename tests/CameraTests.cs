@@ -182,7 +182,7 @@ public class CameraTests : ModTest
         WriteSound("wind.wav", Tone());
         var scene = Start();
         scene.Frame(Still);
-        Object.Destroy(Object.FindObjectsOfType<AudioSource>()[0]);
+        Object.Destroy(Sources()[0]);
         scene.Frame(Still);
         Assert.Null(scene.HelmetCam);
         Assert.Contains("Camera error: ", Log);
