@@ -87,8 +87,11 @@ public class CameraTests : ModTest
         var first = scene.HelmetCam;
         Assert.NotNull(first);
 
+        // The other avatar has no upper chest and no shoulders: its chest and upper arms serve.
         var other = new GameObject("Other avatar").AddComponent<Animator>();
-        foreach (var (bone, t) in scene.Avatar.bones) other.bones[bone] = t;
+        foreach (var (bone, t) in scene.Avatar.bones)
+            if (bone != HumanBodyBones.UpperChest)
+                other.bones[bone switch { HumanBodyBones.LeftShoulder => HumanBodyBones.LeftUpperArm, HumanBodyBones.RightShoulder => HumanBodyBones.RightUpperArm, _ => bone }] = t;
         Player.Avatar = other;
         scene.Run(1.1f, Still);
 
