@@ -25,8 +25,7 @@ namespace BoneLib.BoneMenu
     public abstract class Element
     {
         public string Name { get; }
-        public Color Color { get; }
-        protected Element(string name, Color color) { Name = name; Color = color; }
+        protected Element(string name, Color color) => Name = name;
     }
 
     /// <summary>A bool, enum or float element.</summary>

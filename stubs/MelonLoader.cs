@@ -17,15 +17,11 @@ namespace MelonLoader
     {
         public Type SystemType { get; }
         public string Name { get; }
-        public string Version { get; }
-        public string Author { get; }
 
         public MelonInfoAttribute(Type type, string name, string version, string author)
         {
             SystemType = type;
             Name = name;
-            Version = version;
-            Author = author;
         }
     }
 
@@ -51,6 +47,7 @@ namespace MelonLoader
     public static class MelonPreferences
     {
         internal static string FilePath => Path.Combine(Utils.MelonEnvironment.UserDataDirectory, "MelonPreferences.cfg");
+        internal static TomlDocument ReadFile() => File.Exists(FilePath) ? TomlParser.ParseFile(FilePath) : TomlDocument.CreateEmpty();
         public static MelonPreferences_Category CreateCategory(string identifier) => new(identifier);
     }
 
@@ -64,9 +61,8 @@ namespace MelonLoader
         internal MelonPreferences_Category(string identifier)
         {
             this.identifier = identifier;
-            var path = MelonPreferences.FilePath;
-            var doc = File.Exists(path) ? new TomlParser().Parse(File.ReadAllText(path)) : null;
-            saved = doc != null && doc.ContainsKey(identifier) ? doc.GetSubTable(identifier) : null;
+            var doc = MelonPreferences.ReadFile();
+            saved = doc.ContainsKey(identifier) ? doc.GetSubTable(identifier) : null;
         }
 
         /// <summary>Starts from the saved value when the file has one, else from the default.</summary>
@@ -83,15 +79,17 @@ namespace MelonLoader
         /// <summary>Rewrites this category's table in the file, keeping the other categories there.</summary>
         public void SaveToFile(bool printmsg = true)
         {
-            var path = MelonPreferences.FilePath;
-            var doc = File.Exists(path) ? new TomlParser().Parse(File.ReadAllText(path)) : TomlDocument.CreateEmpty();
+            var doc = MelonPreferences.ReadFile();
             var table = new TomlTable();
-            // A float goes through decimal so that 0.025 is written as 0.025, not as its double expansion.
             foreach (var (name, value) in entries)
-                table.PutValue(name, TomletMain.ValueFrom(value() is float f ? (double)(decimal)f : value()));
+            {
+                var v = value();
+                // A float goes through decimal so that 0.025 is written as 0.025, not as its double expansion.
+                table.PutValue(name, TomletMain.ValueFrom(v is float f ? (double)(decimal)f : v));
+            }
             doc.Entries[identifier] = table;
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllText(path, doc.SerializedValue);
+            Directory.CreateDirectory(Path.GetDirectoryName(MelonPreferences.FilePath));
+            File.WriteAllText(MelonPreferences.FilePath, doc.SerializedValue);
         }
     }
 

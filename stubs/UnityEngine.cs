@@ -150,7 +150,6 @@ namespace UnityEngine
         public int samples { get; private set; }
         public int channels { get; private set; }
         public int frequency { get; private set; }
-        public float length => (float)samples / frequency;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
             new() { name = name, samples = lengthSamples, channels = channels, frequency = frequency, data = new float[lengthSamples * channels] };
@@ -205,7 +204,6 @@ namespace UnityEngine
         public float x, y, z;
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
         public static Vector3 zero => default;
-        public static Vector3 up => new(0, 1, 0);
         public static Vector3 forward => new(0, 0, 1);
         public float sqrMagnitude => x * x + y * y + z * z;
         public float magnitude => System.MathF.Sqrt(sqrMagnitude);
