@@ -86,6 +86,9 @@ public class Scene
     /// <summary>The helmet camera, or null while there is none.</summary>
     public Camera HelmetCam => Object.FindObjectsOfType<Camera>().FirstOrDefault(c => c.name == "HelmetCam cam");
 
+    /// <summary>The mod's sources, in the order it adds them: wind, rustle, breath, footsteps.</summary>
+    public static AudioSource[] AudioSources => Object.FindObjectsOfType<AudioSource>();
+
     /// <summary>One frame: the rig's LateUpdate with the mod's postfix, then MelonLoader's OnLateUpdate.</summary>
     public void Frame(Vector3 velocity)
     {

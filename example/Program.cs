@@ -15,9 +15,8 @@ for (var frame = 1; frame <= 7 * Scene.Fps; frame++)
     scene.Frame(new Vector3(0f, 0f, speed));
     if (frame % (Scene.Fps / 2) != 0) continue;
     var cam = scene.HelmetCam;
-    // The mod adds its sources in this order: wind, rustle, breath, then footsteps; with the mod
-    // disabled there are none.
-    var src = UnityEngine.Object.FindObjectsOfType<AudioSource>();
+    // With the mod disabled there are no sources.
+    var src = Scene.AudioSources;
     var audio = src.Length < 4 ? "no audio" :
         $"wind={src[0].volume:F2} rustle={src[1].volume:F2} breath={src[2].volume:F2} steps={src[3].oneShots.Count}";
     Console.WriteLine($"t={t:F1}s speed={speed:F1}m/s cam={cam?.transform.position} fwd={cam?.transform.forward} fov={cam?.fieldOfView} {audio}");

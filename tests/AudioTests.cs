@@ -24,7 +24,7 @@ public class AudioTests : ModTest
         var scene = Start();
         scene.Run(1f, new Vector3(0f, 0f, 6f));
 
-        var src = Sources();
+        var src = Scene.AudioSources;
         Assert.Equal(new[] { "Wind_Loop", "rustle" }, new[] { src[0].clip.name, src[1].clip.name });
         Assert.True(src[0].loop && src[0].isPlaying);
         Assert.Null(src[2].clip);
@@ -41,7 +41,7 @@ public class AudioTests : ModTest
         WriteSound("breath.wav", Tone());
         Press("Reload Sound Files");
         scene.Frame(Vector3.zero);
-        var reloaded = Sources();
+        var reloaded = Scene.AudioSources;
         Assert.Equal(4, reloaded.Length);
         Assert.DoesNotContain(src[0], reloaded);
         Assert.Null(reloaded[1].clip);
@@ -82,7 +82,7 @@ public class AudioTests : ModTest
         WriteSound("wind.wav", Wav((short)format, (short)bits, data, extensible, (short)channels, dataLength));
         Start().Frame(Vector3.zero);
 
-        var clip = Sources()[0].clip;
+        var clip = Scene.AudioSources[0].clip;
         var samples = new float[clip.samples * clip.channels];
         clip.GetData(samples, 0);
         Assert.Equal(expected, samples);
@@ -95,7 +95,7 @@ public class AudioTests : ModTest
         foreach (var name in new[] { "wind", "rustle", "breath", "step" }) WriteSound(name + ".wav", Tone());
         var scene = Start();
         scene.Run(1f, Vector3.zero);
-        var src = Sources();
+        var src = Scene.AudioSources;
         Assert.All(src, s => Assert.Equal(0f, s.volume));
         // Creeping at 0.5 m/s stays under the 0.6 m/s that footsteps need.
         scene.Run(2f, new Vector3(0f, 0f, 0.5f));

@@ -185,7 +185,7 @@ public class CameraTests : ModTest
         WriteSound("wind.wav", Tone());
         var scene = Start();
         scene.Frame(Still);
-        Object.Destroy(Sources()[0]);
+        Object.Destroy(Scene.AudioSources[0]);
         scene.Frame(Still);
         Assert.Null(scene.HelmetCam);
         Assert.Contains("Camera error: ", Log);

@@ -23,7 +23,7 @@ public class MenuTests : ModTest
         var scene = Start();
         var run = new Vector3(0f, 0f, 6f);
         scene.Run(2f, run);
-        var looping = Sources()[..3];
+        var looping = Scene.AudioSources[..3];
         Assert.All(looping, s => Assert.True(s.volume > 0.2f));
 
         Press("Enabled", false);

@@ -39,9 +39,6 @@ public abstract class ModTest : IDisposable
     /// <summary>MelonLoader loads the mod, then the game's scene starts.</summary>
     protected static Scene Start() => new(Loader.Load());
 
-    /// <summary>The mod's sources, in the order it adds them: wind, rustle, breath, footsteps.</summary>
-    protected static UnityEngine.AudioSource[] Sources() => UnityEngine.Object.FindObjectsOfType<UnityEngine.AudioSource>();
-
     protected static int Count(string text, string part) => text.Split(part).Length - 1;
 
     protected static IEnumerable<Element> All(Page page) =>
