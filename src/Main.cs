@@ -419,15 +419,15 @@ public class Main : MelonMod
 
     private void Tick()
     {
-        // Disabling mutes the looping sounds before the camera is removed, so nothing stays
-        // audible while it is off.
+        // Disabling, or losing the headset, rig, avatar or bones, mutes the looping sounds before
+        // the camera is removed, so nothing stays audible while it is off.
         if (!enabled.Value) { MuteAudio(); ReleaseCam(); return; }
 
         Transform vrHead = Player.Head;
-        if (vrHead == null || Player.RigManager == null) { ReleaseCam(); return; }
-        if (!EnsureCamera(vrHead)) return;
+        if (vrHead == null || Player.RigManager == null) { MuteAudio(); ReleaseCam(); return; }
+        if (!EnsureCamera(vrHead)) { MuteAudio(); return; }
         if (boneChest == null || boneHips == null || boneHead == null || boneL == null || boneR == null)
-        { ReleaseCam(); return; }
+        { MuteAudio(); ReleaseCam(); return; }
 
         // A floor on dt keeps the velocity division and the exponential smoothing finite on a
         // zero-length frame.
@@ -595,6 +595,9 @@ public class Main : MelonMod
     {
         if (audioGO != null) Object.Destroy(audioGO);
         audioGO = null;
+        // The old clips are flagged never to unload, so only destroying them frees their samples.
+        stepClips.AddRange(new[] { windClip, rustleClip, breathClip });
+        foreach (AudioClip c in stepClips) if (c != null) Object.Destroy(c);
         windClip = rustleClip = breathClip = null;
         stepClips.Clear();
         LoadSounds();

@@ -3,6 +3,7 @@
  * footsteps follow the player's speed.
  */
 using System.IO;
+using BoneLib;
 using HelmetCam.Example;
 using UnityEngine;
 using Xunit;
@@ -113,6 +114,17 @@ public class AudioTests : ModTest
         scene.Run(3f, new Vector3(0f, 0f, 6f));
         Assert.Equal(new[] { 0.3f, 0.5f, 0.5f }, new[] { src[0].volume, src[1].volume, src[2].volume }, new Near(0.01f));
         Assert.Equal(0.9f + 6f / 14f * 0.3f, src[0].pitch, 0.01f);
+
+        // Losing the headset or the avatar, as a scene load may, silences the loops with the camera.
+        Player.Head = null;
+        scene.Frame(new Vector3(0f, 0f, 6f));
+        Assert.All(new[] { src[0], src[1], src[2] }, s => Assert.Equal(0f, s.volume));
+        Player.Head = scene.Headset.transform;
+        scene.Run(2f, new Vector3(0f, 0f, 6f));
+        Player.Avatar = null;
+        scene.Frame(new Vector3(0f, 0f, 6f));
+        Assert.All(new[] { src[0], src[1], src[2] }, s => Assert.Equal(0f, s.volume));
+        Player.Avatar = scene.Avatar;
 
         Press("Master Volume", 0.5f);
         scene.Run(2f, new Vector3(0f, 0f, 6f));
