@@ -1,16 +1,6 @@
 /*
  * Declares two enums: where the camera mounts on the body, and how large each adjustment step is.
  */
-using System;
-using MelonLoader;
-using HarmonyLib;
-using UnityEngine;
-using UnityEngine.Rendering;
-using UnityEngine.Rendering.Universal;
-using Il2CppSLZ.Marrow;
-using BoneLib;
-using Il2CppInterop.Runtime.InteropTypes.Arrays;
-using Object = UnityEngine.Object;
 
 namespace HelmetCam
 {

@@ -9,13 +9,10 @@
 using MelonLoader;
 using MelonLoader.Utils;
 using UnityEngine;
-using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
 using BoneLib;
 using BoneLib.BoneMenu;
-using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
-using HarmonyLib;
 using System.IO;
 using System.Text;
 
