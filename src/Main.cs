@@ -552,8 +552,7 @@ public class Main : MelonMod
         Quaternion outRot = smoothRot * Quaternion.Euler(noisePitch, noiseYaw, roll + noiseRoll);
         Vector3 outPos = smoothPos + outRot * new Vector3(bobX, bobY, 0f);
 
-        var tf = cam.transform;
-        tf.SetPositionAndRotation(outPos, outRot);
+        cam.transform.SetPositionAndRotation(outPos, outRot);
         cam.fieldOfView = fov.Value;
     }
 
