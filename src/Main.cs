@@ -715,13 +715,13 @@ public class Main : MelonMod
     {
         EnsureAudio();
         float master = mVol.Value;
-        float winTarget = Mathf.InverseLerp(windStart.Value, windStart.Value + 5f, smoothFullSpeed) * wVol.Value * master;
-        float rusTarget = Mathf.Clamp01(smoothSpeed / 5f) * rVol.Value * master;
-        float brTarget = Mathf.InverseLerp(sprintSpeed.Value, sprintSpeed.Value + 1.5f, smoothSpeed) * bVol.Value * master;
+        float windTarget = Mathf.InverseLerp(windStart.Value, windStart.Value + 5f, smoothFullSpeed) * wVol.Value * master;
+        float rustleTarget = Mathf.Clamp01(smoothSpeed / 5f) * rVol.Value * master;
+        float breathTarget = Mathf.InverseLerp(sprintSpeed.Value, sprintSpeed.Value + 1.5f, smoothSpeed) * bVol.Value * master;
         float k = 1f - Mathf.Exp(-5f * dt);
-        windCur = Mathf.Lerp(windCur, winTarget, k);
-        rustleCur = Mathf.Lerp(rustleCur, rusTarget, k);
-        breathCur = Mathf.Lerp(breathCur, brTarget, k);
+        windCur = Mathf.Lerp(windCur, windTarget, k);
+        rustleCur = Mathf.Lerp(rustleCur, rustleTarget, k);
+        breathCur = Mathf.Lerp(breathCur, breathTarget, k);
         // Sources without a clip are never adjusted and stay at volume 0.
         if (windClip != null)
         {
