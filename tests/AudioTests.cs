@@ -1,5 +1,5 @@
 /*
- * Jobs 6 and 7: WAV files from the Sounds folder fill the sound slots, and the looping sounds and
+ * WAV files from the Sounds folder fill the sound slots, and the looping sounds and
  * footsteps follow the player's speed.
  */
 using System.IO;

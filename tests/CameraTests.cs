@@ -1,5 +1,5 @@
 /*
- * Jobs 2 to 5: the helmet camera is made, follows the body, fixes a backwards mount, and is driven
+ * The helmet camera is made, follows the body, fixes a backwards mount, and is driven
  * once a frame by the rig's hook or by OnLateUpdate.
  */
 using System;

@@ -1,5 +1,5 @@
 /*
- * Job 1: MelonLoader loads the mod, and the menu is built from the preferences.
+ * MelonLoader loads the mod, and the menu is built from the preferences.
  */
 using System;
 using System.IO;

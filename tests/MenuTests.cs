@@ -1,5 +1,5 @@
 /*
- * Jobs 8 to 11, pressed through the menu as a user presses them: Enabled, precision, reset and log
+ * Menu items pressed as a user presses them: Enabled, precision, reset and log
  * offsets, and settings kept in UserData/MelonPreferences.cfg.
  */
 using System;
